@@ -164,7 +164,10 @@ public sealed class JobTests : IDisposable
     public void WipeMusic_PlaysTheSelectedTrackLocallyAtTheLocalVolume()
     {
         Track("a.wav");
-        Start("wipe");
+        Start();
+        _host.Round.ShipLeaveAutomatically();
+        Assert.False(Source.isPlaying);
+        Run("wipe");
         Assert.True(Source.isPlaying);
         Assert.Equal("a.wav", Source.clip.name);
         Assert.Equal(0.7f, Source.volume);
@@ -218,11 +221,13 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void TestPlay_LeavesTheSavedProgressAlone()
+    public void TestPlay_LeavesTheSavedProgressAlone_AndTheEndOfTheTrackRewindsIt()
     {
         Track("a.wav");
-        Start("wipe", "wait 1", "newround", "press 4", "wait 1", "wipe");
-        Assert.True(Source.time > 1f);
+        Start("wipe", "wait 1", "newround", "press 4", "wait 2", "wipe");
+        Assert.InRange(Source.time, 1f, 1.5f);
+        Run("wait 2", "wipe");
+        Assert.True(Source.time < 0.2f);
     }
 
     [Fact]
@@ -251,8 +256,6 @@ public sealed class JobTests : IDisposable
         Run("wait 3");
         Assert.Contains("Track finished; session ended.", Output);
         Assert.Equal(0.1, _host.UplinkPeak(), 0.01);
-        Run("wipe");
-        Assert.True(Source.time < 0.2f);
     }
 
     [Fact]

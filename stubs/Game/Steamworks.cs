@@ -5,7 +5,7 @@ namespace Steamworks
 {
     public static class SteamClient
     {
-        public static bool IsValid => SteamApps.GameLanguage != null;
+        public static bool IsValid => !string.IsNullOrEmpty(SteamApps.GameLanguage);
     }
 
     public static class SteamApps
