@@ -69,8 +69,9 @@ public sealed class Host : IMicrophoneSubscriber
                 case "quit":
                     Object.Destroy(_pluginObject);
                     Object.Destroy(_world);
-                    WriteWav(Path.Combine(_game, "uplink.wav"), _uplink.ToArray(), UplinkRate);
-                    Console.WriteLine("[Host] Wrote what the other players received to " + Path.Combine(_game, "uplink.wav"));
+                    string recording = Path.Combine(_game, "uplink.wav");
+                    WriteWav(recording, _uplink.ToArray(), UplinkRate);
+                    Console.WriteLine("[Host] Wrote what the other players received to " + recording);
                     return false;
                 default:
                     Console.WriteLine("[Host] Commands: wipe, newround, wait S, menu, press N, set N VALUE, status, quit");

@@ -58,12 +58,9 @@ namespace TORLEMEX.DieForTheMusic.CorpseMusic
 
         internal void Start(AudioClip clip, float seconds)
         {
-            if (clip != _clip)
-            {
-                _samples = new float[clip.samples * clip.channels];
-                clip.GetData(_samples, 0);
-                _clip = clip;
-            }
+            _samples = new float[clip.samples * clip.channels];
+            clip.GetData(_samples, 0);
+            _clip = clip;
             _position = seconds * clip.frequency;
             IsPlaying = true;
         }

@@ -109,12 +109,12 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            _entries.Add(entry);
             if (_unbound.TryGetValue((section, key), out string text))
             {
                 _unbound.Remove((section, key));
                 entry.Text = text;
             }
-            _entries.Add(entry);
             Save();
             return entry;
         }
