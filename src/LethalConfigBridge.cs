@@ -285,9 +285,9 @@ namespace TORLEMEX.DieForTheMusic
             Type type = target.GetType();
             string key = type.FullName + "|" + member;
             PropertyInfo property;
-            if (OptionProperties.TryGetValue(key, out property))
+            if (OptionProperties.TryGetValue(key, out property) && property != null)
             {
-                if (property != null) property.SetValue(target, value, null);
+                property.SetValue(target, value, null);
                 return;
             }
 

@@ -26,18 +26,18 @@ namespace LethalConfig.ConfigItems.Options
 {
     public abstract class BaseOptions
     {
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public string Section { get; set; }
-        public bool RequiresRestart { get; set; }
+        public string Name;
+        public string Description;
+        public string Section;
+        public bool RequiresRestart;
     }
 
     public sealed class BoolCheckBoxOptions : BaseOptions { }
 
     public sealed class FloatSliderOptions : BaseOptions
     {
-        public float Min { get; set; }
-        public float Max { get; set; }
+        public float Min;
+        public float Max;
     }
 
     public sealed class TextDropDownOptions : BaseOptions
