@@ -73,7 +73,7 @@ namespace TORLEMEX.DieForTheMusic
                     string location = typeof(DieForTheMusicPlugin).Assembly.Location;
                     if (!string.IsNullOrEmpty(location))
                     {
-                        string dir = System.IO.Path.GetDirectoryName(location);
+                        string dir = Path.GetDirectoryName(location);
                         if (!string.IsNullOrEmpty(dir)) return dir;
                     }
                 }
@@ -207,14 +207,14 @@ namespace TORLEMEX.DieForTheMusic
             {
                 // This is the long-named file, GUID plus ".cfg", which BepInEx uses by default for
                 // BaseUnityPlugin.Config.
-                var newPath  = Path.Combine(Paths.ConfigPath, "TORLEMEX.DieForTheMusic.cfg");
+                var longPath = Path.Combine(Paths.ConfigPath, PluginGuid + ".cfg");
                 var shortPath = Path.Combine(Paths.ConfigPath, ConfigFileName);
 
                 // One-time migration: copy settings from the original long config file to the short name.
-                if (!File.Exists(shortPath) && File.Exists(newPath) && HasConfigEntries(newPath))
+                if (!File.Exists(shortPath) && File.Exists(longPath) && HasConfigEntries(longPath))
                 {
-                    File.Copy(newPath, shortPath, false);
-                    Log.LogInfo($"[Config] Migrated settings from {newPath} to {shortPath} (old file kept).");
+                    File.Copy(longPath, shortPath, false);
+                    Log.LogInfo($"[Config] Migrated settings from {longPath} to {shortPath} (old file kept).");
                 }
 
                 Cfg = new ConfigFile(shortPath, true);
@@ -229,14 +229,14 @@ namespace TORLEMEX.DieForTheMusic
                 }
 
                 // Clean up original long config file if no settings remain there.
-                if (File.Exists(newPath) && !HasConfigEntries(newPath))
+                if (File.Exists(longPath) && !HasConfigEntries(longPath))
                 {
                     try
                     {
-                        File.Delete(newPath);
-                        Log.LogInfo($"[Config] Removed empty legacy config shell: {newPath}");
+                        File.Delete(longPath);
+                        Log.LogInfo($"[Config] Removed empty legacy config shell: {longPath}");
                     }
-                    catch (System.Exception ex) { Log.LogWarning($"[Config] Could not remove empty legacy config shell {newPath}: {ex.Message}"); }
+                    catch (System.Exception ex) { Log.LogWarning($"[Config] Could not remove empty legacy config shell {longPath}: {ex.Message}"); }
                 }
 
                 Log.LogInfo($"[Config] Config file in use: {Cfg.ConfigFilePath}");
