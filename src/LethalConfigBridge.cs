@@ -227,20 +227,20 @@ namespace TORLEMEX.DieForTheMusic
             Delegate callback = Delegate.CreateDelegate(_buttonHandlerType, handler);
             // These constructor arguments are positional: section, name, description, button text,
             // callback. Their order must match the GenericButtonConfigItem constructor.
-            object presets = Activator.CreateInstance(_buttonItemType, new object[]
+            object buttonItem = Activator.CreateInstance(_buttonItemType, new object[]
             {
                 SectionTitle, name, description, buttonText, callback
             });
-            // The item built above is passed as presets, so AddItem registers that instance and
+            // The item built above is passed as builtItem, so AddItem registers that instance and
             // ignores the arguments array.
-            return AddItem(_buttonItemType, new object[] { presets }, self, presets);
+            return AddItem(_buttonItemType, new object[] { buttonItem }, self, buttonItem);
         }
 
-        private static bool AddItem(Type itemType, object[] arguments, Assembly self, object presets = null)
+        private static bool AddItem(Type itemType, object[] arguments, Assembly self, object builtItem = null)
         {
             try
             {
-                object item = presets ?? Activator.CreateInstance(itemType, arguments);
+                object item = builtItem ?? Activator.CreateInstance(itemType, arguments);
                 // An exception thrown inside AddConfigItem arrives wrapped in
                 // TargetInvocationException. The logged Message is then the wrapper's text.
                 _addConfigItem.Invoke(null, new object[] { item, self });
