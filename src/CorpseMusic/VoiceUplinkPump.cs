@@ -13,15 +13,12 @@ namespace TORLEMEX.DieForTheMusic.CorpseMusic
     {
         private const string CaptureTypeName = "Dissonance.Audio.Capture.BasicMicrophoneCapture";
 
-        private static Harmony _attachedTo;
-
         internal static bool MuteLocalMic;
         internal static readonly MusicFeed Music = new MusicFeed();
 
         /// <summary>Patches the capture once it is loaded; false while it is not, so the caller tries again.</summary>
         internal static bool TryAttach(Harmony harmony, ManualLogSource log)
         {
-            if (_attachedTo == harmony) return true;
             Type capture = AppDomain.CurrentDomain.GetAssemblies()
                 .Select(assembly => assembly.GetType(CaptureTypeName, false))
                 .FirstOrDefault(type => type != null);
@@ -29,7 +26,6 @@ namespace TORLEMEX.DieForTheMusic.CorpseMusic
             if (target == null) return false;
 
             harmony.Patch(target, prefix: new HarmonyMethod(typeof(VoiceUplinkPump), nameof(MixIntoFrame)));
-            _attachedTo = harmony;
             log.LogInfo("[Uplink] Patched " + CaptureTypeName + ".SendFrame; wipe music reaches the other players through the host's microphone.");
             return true;
         }
